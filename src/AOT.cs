@@ -8,6 +8,9 @@ using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Warehouse;
 using LabFusion.Network;
 
+[assembly: MelonInfo(typeof(AOTPack.Main), "AOTPack", "1.0.0", "Bravavan")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace AOTPack;
 
 internal static class OdmMenu

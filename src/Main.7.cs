@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BoneLib;
 using BoneLib.BoneMenu;
-using BoneLib.Notifications;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Data;

@@ -6,19 +6,11 @@ using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppSLZ.Marrow.Utilities;
 using Il2CppSLZ.Marrow.Combat;
-using Il2CppSLZ.Marrow.Audio;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.VFX;
-using Il2CppSLZ.VFX;
-using Il2CppSLZ.Data;
-using Il2CppSLZ.Player;
-using Il2CppNaughtyAttributes;
 using MelonLoader;
-using Il2CppSLZ.Bonelab;
-using Il2CppSLZ.Marrow.Movement;
-using Il2CppSLZ.Marrow.SceneStreaming;
 
 namespace AOTPack
 {
