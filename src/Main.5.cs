@@ -399,7 +399,7 @@ namespace AOTPack
             {
                 // Damage is broadcast to all, and each client applies only its own.
                 if (d.Target != FusionBridge.LocalId) return; // another remote gets theirs
-                if ((object)_localReceiver == null) _localReceiver = _rig.GetComponentInChildren<PlayerDamageReceiver>(true);
+                if (_localReceiver == null) _localReceiver = _rig.GetComponentInChildren<PlayerDamageReceiver>(true);
                 var rx = _localReceiver;
                 if (rx == null) return;
                 // Clamp01 passes NaN through unchanged, so NaN has to be rejected first.

@@ -24,7 +24,7 @@ namespace AOTPack
                 w.PullSpeed = 0f;
                 return;
             }
-            if (_openRig is null)
+            if (_openRig == null)
                 _openRig = _rig.controllerRig != null ? _rig.controllerRig.TryCast<OpenControllerRig>() : null;
             if (_openRig == null || _openRig.m_head == null)
                 return;

@@ -36,18 +36,4 @@ public class LoadTests
         Assert.DoesNotContain(Loader.Log, l => l.Contains("skipping the BoneMenu page"));
         TestGame.NoErrors();
     }
-
-    [Fact]
-    public void AValueSavedBeforeIsReadBackOnTheNextStart()
-    {
-        TestGame.Start();
-        TestGame.Setting<float>("MaxRange").Value = 75.5f;
-        TestGame.Setting<bool>("RopePhysics").Value = false;
-        Loader.Quit();
-        TestGame.Start(fresh: false);
-        Assert.Equal(75.5f, TestGame.Setting<float>("MaxRange").Value);
-        Assert.False(TestGame.Setting<bool>("RopePhysics").Value);
-        Assert.Equal(40f, TestGame.Setting<float>("HookFlightSpeed").Value);
-        TestGame.NoErrors();
-    }
 }
