@@ -14,8 +14,6 @@ public static class Loader
     static readonly List<MelonMod> mods = new();
     static float fixedTime;
 
-    public static IReadOnlyList<MelonMod> Mods => mods;
-
     // Every line logged since the game started, as printed: "[Name] text", or "[Name] [Warning] text" / "[Name] [Error] text".
     public static List<string> Log { get; } = new();
 

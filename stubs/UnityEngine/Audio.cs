@@ -35,14 +35,6 @@ namespace UnityEngine
             Array.Copy(data.Items, 0, _data, start, n);
             return true;
         }
-
-        public bool GetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels, n = Math.Min(data.Length, _data.Length - start);
-            Array.Copy(_data, start, data.Items, 0, n);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour

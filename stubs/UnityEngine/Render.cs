@@ -41,11 +41,8 @@ namespace UnityEngine
         public Texture mainTexture { get; set; }
 
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class MeshFilter : Component
