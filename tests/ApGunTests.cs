@@ -61,13 +61,7 @@ public class ApGunTests
         Loader.Frames(2);
     }
 
-    static GameObject Named(string name) =>
-        Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name)?.gameObject;
-
     static int Logged(string text) => Loader.Log.Count(l => l.Contains(text));
-
-    static int Played(string clip) =>
-        Object.FindObjectsOfType<AudioSource>().Sum(s => s.OneShots.Count(o => o.Clip.name == clip));
 
     [Fact]
     public void Job8_ATapFiresOnePelletThatHurtsPushesAndBloodiesTheNpc()
@@ -78,8 +72,8 @@ public class ApGunTests
         Reload();
         Rigidbody chest = Level.Find(npc.transform, "Chest").GetComponent<Rigidbody>();
         Tap();
-        Assert.NotNull(Named("ODMGear_MuzzleFlash"));
-        Assert.NotNull(Named("ODMGear_Trail"));
+        Assert.NotNull(Level.Named("ODMGear_MuzzleFlash").FirstOrDefault());
+        Assert.NotNull(Level.Named("ODMGear_Trail").FirstOrDefault());
         Assert.Equal(100f, npc.behaviour.health.cur_hp);
         int frames = 0;
         while (npc.behaviour.health.cur_hp == 100f && frames++ < 20) Loader.Frame();
@@ -153,7 +147,7 @@ public class ApGunTests
             level.Right.SetB(true);
             Loader.Frame();
             level.Right.SetB(false);
-            Assert.Equal(shot, Played("AP_BarrelRelease"));
+            Assert.Equal(shot, Level.Heard("AP_BarrelRelease").Count);
             Assert.False(Level.Find(gun.transform, "APGunBarrel").gameObject.activeSelf);
         }
         var dropped = Object.FindObjectsOfType<Rigidbody>().Where(b => b.name == "ODMGear_APBarrel").ToList();
@@ -177,7 +171,7 @@ public class ApGunTests
         Assert.Equal(1, Logged("Muzzle, 0 rounds left"));
         Tap();
         Assert.Equal(1, Logged("AP S4 shot ignored: out of rounds"));
-        Assert.Equal(15, Played("S4_Shot"));
+        Assert.Equal(15, Level.Heard("S4_Shot").Count);
         Reload("S4_ReloadZone_L");
         Tap();
         Assert.Equal(2, Logged("AP S4 shot ignored: out of rounds"));
@@ -193,10 +187,10 @@ public class ApGunTests
     {
         Start();
         Loader.Frame();
-        Assert.Null(Named("ODMGear_Crosshair"));
+        Assert.Null(Level.Named("ODMGear_Crosshair").FirstOrDefault());
         Reload();
         Loader.Frame();
-        Transform x = Named("ODMGear_Crosshair")?.transform;
+        Transform x = Level.Named("ODMGear_Crosshair").FirstOrDefault();
         Vector3 eye = level.Rig.physicsRig.m_head.position;
         Assert.True(Vector3.Distance(new Vector3(0.25f, 1.25f, 19.99f), x.position) < 0.001f);
         Assert.Equal(Vector3.Distance(eye, x.position) * 0.03f, x.localScale.x, 4);
@@ -340,7 +334,7 @@ public class ApGunTests
         Loader.Frame();
         Reload();
         Loader.Frame();
-        Transform x = Named("ODMGear_Crosshair").transform;
+        Transform x = Level.Named("ODMGear_Crosshair").FirstOrDefault();
         float size = x.localScale.x;
         TestGame.Setting<float>("ApGunCrosshairSize").Value = 2f;
         Loader.Frame();
@@ -390,11 +384,11 @@ public class ApGunTests
             Level.Hold(l.Rig.physicsRig.leftHand, spear);
         });
         Loader.Frames(3);
-        Assert.Null(Named("ODMGear_Crosshair"));
+        Assert.Null(Level.Named("ODMGear_Crosshair").FirstOrDefault());
         spear.transform.position = Level.Find(sword.transform, "ThunderSpearZone").position;
         Loader.Frames(3);
         Vector3 primary = Level.Find(sword.transform, "Primary").position;
-        Transform x = Named("ODMGear_Crosshair").transform;
+        Transform x = Level.Named("ODMGear_Crosshair").FirstOrDefault();
         Assert.True(Vector3.Distance(new Vector3(primary.x, primary.y, 19.99f), x.position) < 0.001f, x.position.ToString());
         TestGame.NoErrors();
     }

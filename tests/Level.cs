@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -85,6 +87,14 @@ sealed class Level
         t.localPosition = local;
         return t;
     }
+
+    // The live, active objects of that name, oldest first.
+    public static Transform[] Named(string name) =>
+        UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray();
+
+    // The volumes of every one-shot played with that clip, on any source.
+    public static List<float> Heard(string clip) => UnityEngine.Object.FindObjectsOfType<AudioSource>()
+        .SelectMany(s => s.OneShots).Where(o => o.Clip.name == clip).Select(o => o.Volume).ToList();
 
     public static Transform Find(Transform parent, string name)
     {

@@ -144,9 +144,6 @@ public class LobbyTests
     static readonly Vector3 Far = new(3f, 4f, 19.5f);
 
     static bool Shown(GameObject root, string part) => Level.Find(root.transform, part).gameObject.activeSelf;
-    static List<Transform> Live(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToList();
-    static List<float> Heard(string clip) =>
-        UnityEngine.Object.FindObjectsOfType<AudioSource>().SelectMany(s => s.OneShots).Where(o => o.Clip.name == clip).Select(o => o.Volume).ToList();
     static NetDamage Hit(byte target, float fraction) => new() { Target = target, Fraction = fraction, Point = new Vector3(0f, 1.3f, 0f), Normal = -Vector3.forward, Dir = Vector3.forward };
     static void NoWarnings() => Assert.DoesNotContain(Loader.Log, l => l.Contains("[Warning]") || l.Contains("[Error]"));
 
@@ -186,20 +183,20 @@ public class LobbyTests
         Assert.True(hook.gameObject.activeInHierarchy);
         Assert.Equal(Far, hook.position);
         Vector3 from = Level.Find(p.Rig2.avatar.transform, "ODM_Origin_L").position;
-        Assert.Contains(Live("Piece(Clone)"), t => Vector3.Cross(Far - from, t.position - from).magnitude / (Far - from).magnitude < 1f);
-        int shotsHeard = Heard("AP_Shot").Count;
+        Assert.Contains(Level.Named("Piece(Clone)"), t => Vector3.Cross(Far - from, t.position - from).magnitude / (Far - from).magnitude < 1f);
+        int shotsHeard = Level.Heard("AP_Shot").Count;
         Vector3 muzzle = Peer.Muzzle(p.Gun2);
         p.Send(new ShotData { V = new NetShot { Entity = 4, Origin = muzzle, Dir = Vector3.forward } });
-        Transform pellet = Assert.Single(Live("Bullet(Clone)"));
+        Transform pellet = Assert.Single(Level.Named("Bullet(Clone)"));
         Assert.True(pellet.position.z > muzzle.z && Mathf.Abs(pellet.position.x - muzzle.x) < 0.01f);
         float volume = 1f - Vector3.Distance(p.Level.Rig.physicsRig.m_head.position, muzzle) / 70f;
-        Assert.Equal(shotsHeard + 1, Heard("AP_Shot").Count);
-        Assert.Equal(volume, Heard("AP_Shot").Last(), 3);
-        int blastsHeard = Heard("Thunder_Blast").Count;
+        Assert.Equal(shotsHeard + 1, Level.Heard("AP_Shot").Count);
+        Assert.Equal(volume, Level.Heard("AP_Shot").Last(), 3);
+        int blastsHeard = Level.Heard("Thunder_Blast").Count;
         Vector3 at = new(5f, 1f, 10f);
         p.Send(new BlastData { V = new NetBlast { Pos = at, Radius = 6f } });
-        Assert.Contains(Live("ODMGear_BlastFire"), t => t.position == at);
-        Assert.Equal(blastsHeard + 1, Heard("Thunder_Blast").Count);
+        Assert.Contains(Level.Named("ODMGear_BlastFire"), t => t.position == at);
+        Assert.Equal(blastsHeard + 1, Level.Heard("Thunder_Blast").Count);
         p.Send(new DamageData { V = Hit(1, 0.2f) });
         Assert.Equal(80f, p.Health.curr_Health);
         NoWarnings();
@@ -221,7 +218,7 @@ public class LobbyTests
         Loader.Frames(60);
         Assert.Equal(new Vector3(0.25f, 1.2f, 20f), p.Level.Part("ODM_Hook_R").position);
         p.Hook(); p.Blast();
-        Assert.NotEmpty(Live("ODMGear_BlastSmoke"));
+        Assert.NotEmpty(Level.Named("ODMGear_BlastSmoke"));
         p.Shoot();
         Assert.Equal(expected, string.Join(" ", p.Sent().Select(m => m.Handler.Replace("AOTPack.", "")).Distinct().Order()));
         Assert.Equal(100f, p.Rig2.GetComponent<Player_Health>().curr_Health);
@@ -241,9 +238,9 @@ public class LobbyTests
         var line = new WireData { V = new NetWire { Hand = 0, Active = true, Anchor = Far } };
         p.Send(line, 3);
         Loader.Frames(30);
-        Assert.Empty(Live("Bullet(Clone)"));
-        Assert.Empty(Live("Piece(Clone)"));
-        Assert.Empty(Heard("AP_Shot"));
+        Assert.Empty(Level.Named("Bullet(Clone)"));
+        Assert.Empty(Level.Named("Piece(Clone)"));
+        Assert.Empty(Level.Heard("AP_Shot"));
         RigManager rig3 = RigManager.Build("Player 3", new Vector3(-3f, 0f, 6f));
         Level.Dress(rig3.avatar.transform);
         NetworkPlayerManager.AddPlayer(3, rig3);
@@ -289,9 +286,9 @@ public class LobbyTests
         p.Send(line);
         Loader.Frames(225);
         Assert.True(hook.gameObject.activeSelf);
-        Assert.NotEmpty(Live("Piece(Clone)"));
+        Assert.NotEmpty(Level.Named("Piece(Clone)"));
         Loader.Frames(60);
         Assert.False(hook.gameObject.activeSelf);
-        Assert.Empty(Live("Piece(Clone)"));
+        Assert.Empty(Level.Named("Piece(Clone)"));
     }
 }

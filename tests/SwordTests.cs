@@ -129,8 +129,6 @@ public class SwordTests
         return item;
     }
 
-    static GameObject[] All(string name) => Object.FindObjectsOfType<Transform>().Where(t => t.name == name).Select(t => t.gameObject).ToArray();
-
     [Fact]
     public void Job7_X3LoadsThreeSpears_BFiresThem_BAgainBlowsThemUpAtTheWall()
     {
@@ -144,26 +142,26 @@ public class SwordTests
         Tap(30);
         Assert.False(Of("Primary").gameObject.activeSelf);
         Assert.Equal(1, Shots("ODMGear_ThunderLaunchSfx"));
-        Assert.Equal(3, All("ODMGear_SpearWire").Length);
+        Assert.Equal(3, Level.Named("ODMGear_SpearWire").Length);
         Loader.Frames(40);
-        GameObject[] spears = All("ODMGear_ThunderSpear");
+        var spears = Level.Named("ODMGear_ThunderSpear");
         Assert.Equal(3, spears.Length);
         Assert.All(spears, s => Assert.Same(level.Wall, s.transform.parent));
         Assert.True(Vector3.Distance(spears[0].transform.position, spears[1].transform.position) > 0.5f);   // fanned out
-        Assert.Equal(3, All("ODMGear_SpearWire").Length);
+        Assert.Equal(3, Level.Named("ODMGear_SpearWire").Length);
         Assert.False(npc.isDead);
 
         Tap(30);
         Assert.False(npc.isDead);   // primed: blinking for the prime delay
-        Assert.Empty(All("ODMGear_SpearWire"));
+        Assert.Empty(Level.Named("ODMGear_SpearWire"));
         Loader.Frames(30);
-        Assert.Empty(All("ODMGear_ThunderSpear"));
+        Assert.Empty(Level.Named("ODMGear_ThunderSpear"));
         Assert.True(npc.isDead);
         Assert.True(prop.isBroken);
         Assert.True(loose.velocity.z < -1f);
-        Assert.NotEmpty(All("ODMGear_BlastFire"));
-        Assert.NotEmpty(All("ODMGear_BlastRing"));
-        Assert.NotEmpty(All("ODMGear_BlastSmoke"));
+        Assert.NotEmpty(Level.Named("ODMGear_BlastFire"));
+        Assert.NotEmpty(Level.Named("ODMGear_BlastRing"));
+        Assert.NotEmpty(Level.Named("ODMGear_BlastSmoke"));
         Assert.Equal(1, Shots("ODMGear_BlastSfx3D"));   // three blasts together sound once
         TestGame.NoErrors();
     }
@@ -296,11 +294,11 @@ public class SwordTests
         Loader.Frames(2);
         Tap(30);
         Until(Time.time + 2.9f);
-        GameObject[] fire = All("ODMGear_BlastSmoke");
+        var fire = Level.Named("ODMGear_BlastSmoke");
         if (settings == "ThunderSpearAimController=true")
         {
             Assert.Empty(fire);
-            Assert.Same(level.Wall, Assert.Single(All("ODMGear_ThunderSpear")).transform.parent);
+            Assert.Same(level.Wall, Assert.Single(Level.Named("ODMGear_ThunderSpear")).transform.parent);
             return;
         }
         Vector3 at = Assert.Single(fire).transform.position;
