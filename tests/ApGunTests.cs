@@ -53,13 +53,7 @@ public class ApGunTests
         gun.transform.position = home;
     }
 
-    void Tap()
-    {
-        level.Right.SetTrigger(true);
-        Loader.Frame();
-        level.Right.SetTrigger(false);
-        Loader.Frames(2);
-    }
+    void Tap() => Level.Press(level.Right.SetTrigger, 2);
 
     static int Logged(string text) => Loader.Log.Count(l => l.Contains(text));
 
@@ -105,12 +99,10 @@ public class ApGunTests
         {
             level.Right.SetTrigger(true);
             Loader.Frames(75);
-            Loader.LoadLevel(2, "Next Level", () =>
+            level.Load(2, "Next Level", l =>
             {
-                level.Wall = Level.Box("Wall", new Vector3(0f, 2.5f, 20.5f), new Vector3(20f, 5f, 1f));
-                level.Rig = Il2CppSLZ.Marrow.RigManager.Build("Player", Vector3.zero);
                 gun = GunKit.Gun("AP Gun", "Test.APGun");
-                Level.Hold(level.Rig.physicsRig.rightHand, gun);
+                Level.Hold(l.Rig.physicsRig.rightHand, gun);
             });
         }
         level.Right.SetTrigger(true);
@@ -144,9 +136,7 @@ public class ApGunTests
             Assert.True(Level.Find(gun.transform, "APGunBarrel").gameObject.activeSelf);
             // The first barrel goes unspent, without the sound; the second after its shot, with it.
             if (shot == 1) Tap();
-            level.Right.SetB(true);
-            Loader.Frame();
-            level.Right.SetB(false);
+            Level.Press(level.Right.SetB, 0);
             Assert.Equal(shot, Level.Heard("AP_BarrelRelease").Count);
             Assert.False(Level.Find(gun.transform, "APGunBarrel").gameObject.activeSelf);
         }

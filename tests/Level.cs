@@ -27,15 +27,21 @@ sealed class Level
     public static Level Start(Action<Level> extra = null, params string[] assemblies)
     {
         var level = new Level { Main = TestGame.Start(true, assemblies) };
-        Loader.LoadLevel(1, "Test Level", () =>
-        {
-            level.Floor = Box("Floor", new Vector3(0f, -0.5f, 10f), new Vector3(60f, 1f, 60f));
-            level.Wall = Box("Wall", new Vector3(0f, 2.5f, 20.5f), new Vector3(20f, 5f, 1f));
-            level.Rig = RigManager.Build("Player", Vector3.zero);
-            Dress(level.Rig.avatar.transform);
-            extra?.Invoke(level);
-        });
+        level.Load(1, "Test Level", extra);
         return level;
+    }
+
+    // Loads a level laid out as above, with a new rig, and runs extra inside its build.
+    public void Load(int buildIndex, string sceneName, Action<Level> extra = null)
+    {
+        Loader.LoadLevel(buildIndex, sceneName, () =>
+        {
+            Floor = Box("Floor", new Vector3(0f, -0.5f, 10f), new Vector3(60f, 1f, 60f));
+            Wall = Box("Wall", new Vector3(0f, 2.5f, 20.5f), new Vector3(20f, 5f, 1f));
+            Rig = RigManager.Build("Player", Vector3.zero);
+            Dress(Rig.avatar.transform);
+            extra?.Invoke(this);
+        });
     }
 
     // ODM origins, hooks and ropes (each rope with a template child that has a mesh) and two blade boxes.
@@ -69,6 +75,15 @@ sealed class Level
     {
         item.transform.SetPositionAndRotation(hand.transform.position, hand.transform.rotation);
         hand.m_CurrentAttachedGO = item;
+    }
+
+    // A button pressed for one frame and let go, then `after` frames more.
+    public static void Press(Action<bool> button, int after)
+    {
+        button(true);
+        Loader.Frame();
+        button(false);
+        Loader.Frames(after);
     }
 
     public static Transform Box(string name, Vector3 center, Vector3 size)

@@ -15,29 +15,6 @@ public class LevelChangeTests
     static HashSet<string> Made() => Object.FindObjectsOfType<Transform>().Select(t => t.name)
         .Where(n => n.StartsWith("ODMGear_") && !n.Contains("Sfx")).ToHashSet();
 
-    static void Press(System.Action<bool> button, int after)
-    {
-        button(true);
-        Loader.Frame();
-        button(false);
-        Loader.Frames(after);
-    }
-
-    // The next level, laid out like the first, with a new rig.
-    static RigManager Next(System.Action build = null)
-    {
-        RigManager rig = null;
-        Loader.LoadLevel(2, "Next Level", () =>
-        {
-            Level.Box("Floor", new Vector3(0f, -0.5f, 10f), new Vector3(60f, 1f, 60f));
-            Level.Box("Wall", new Vector3(0f, 2.5f, 20.5f), new Vector3(20f, 5f, 1f));
-            rig = RigManager.Build("Player", Vector3.zero);
-            Level.Dress(rig.avatar.transform);
-            build?.Invoke();
-        });
-        return rig;
-    }
-
     [Fact]
     public void ANewLevelClearsLinesShotsSpearsBlastsAndDebris_ANewAvatarIsFoundAndFiredFrom()
     {
@@ -48,16 +25,13 @@ public class LevelChangeTests
         // Spears loaded from an item held in the sword's zone, fired with B.
         void Spears(string barcode, int after)
         {
-            GameObject item = Level.Item("Spears", barcode);
-            item.AddComponent<BoxCollider>().size = Vector3.one * 0.1f;
-            Level.Hold(left, item);
-            item.transform.position = Level.Find(sword.transform, "ThunderSpearZone").position;
+            SwordKit.Spears(left, sword, barcode);
             Loader.Frames(3);
-            Press(l.Right.SetB, after);
+            Level.Press(l.Right.SetB, after);
         }
         // Three spears stuck in the wall and blown up, one stuck there, one in flight.
         Spears("Test.ThunderSpearItemX3", 50);
-        Press(l.Right.SetB, 40);
+        Level.Press(l.Right.SetB, 40);
         Spears("Test.ThunderSpearItem", 50);
         Spears("Test.ThunderSpearItem", 24);
         // The gun in the left hand: a barrel mounted from the hip, a pellet fired, the barrel dropped.
@@ -67,18 +41,19 @@ public class LevelChangeTests
         Loader.Frames(6);
         Level.Hold(left, gun);
         l.Right.SetTrigger(true);   // the sword's line goes out
-        Press(l.Left.SetTrigger, 1);
-        Press(l.Left.SetB, 1);
+        Level.Press(l.Left.SetTrigger, 1);
+        Level.Press(l.Left.SetB, 1);
         Assert.Subset(Made(), new HashSet<string> { "ODMGear_APBarrel", "ODMGear_BlastSmoke", "ODMGear_CableSegment", "ODMGear_ThunderSpear", "ODMGear_Trail" });
         int blasts = Loader.Log.Count(s => s.Contains("Thunder blast at"));
 
         // Nothing from the last level shows or acts in the next: no blast, no pellet into the crate, no pull.
         ObjectDestructible crate = null;
-        RigManager rig = Next(() =>
+        l.Load(2, "Next Level", _ =>
         {
             crate = Level.Box("Crate", new Vector3(-0.25f, 1.2f, 6f), Vector3.one).gameObject.AddComponent<ObjectDestructible>();
             crate.maxHealth = crate.health = 100f;
         });
+        RigManager rig = l.Rig;
         Loader.Frames(300);
         Assert.Empty(Made());
         Assert.Equal(blasts, Loader.Log.Count(s => s.Contains("Thunder blast at")));
@@ -105,7 +80,7 @@ public class LevelChangeTests
         Loader.Frames(6);
         Assert.True(Level.Find(gun.transform, "APGunBarrel").gameObject.activeSelf);
         right.SetTrigger(false);
-        Press(right.SetTrigger, 0);
+        Level.Press(right.SetTrigger, 0);
         right.SetTrigger(true);
         Loader.Frame();
         Assert.True(hook.gameObject.activeSelf);
@@ -125,7 +100,7 @@ public class LevelChangeTests
         Loader.Frames(5);
         AudioSource gas = Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "ODMGear_GasSfx");
         Assert.True(gas.isPlaying && !l.Rig.physicsRig.ballLocoEnabled);
-        Next();
+        l.Load(2, "Next Level");
         Loader.Frames(10);
         Assert.False(gas.isPlaying);
         Assert.DoesNotContain(Loader.Log, s => s.Contains("Flip dropped"));

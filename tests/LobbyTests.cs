@@ -92,9 +92,7 @@ sealed class Peer : IDisposable
 
     public void LoadSpears()
     {
-        GameObject item = Level.Item("ThunderSpearItemX3", "Test.ThunderSpearItemX3");
-        item.transform.position = Level.Find(Sword.transform, "ThunderSpearZone").position;
-        Left.m_CurrentAttachedGO = item;
+        SwordKit.Spears(Left, Sword, "Test.ThunderSpearItemX3");
         Loader.Frames(12);
     }
 
@@ -110,10 +108,8 @@ sealed class Peer : IDisposable
     // B fires the spears into the wall, B again sets them off.
     public void Blast()
     {
-        Level.Right.SetB(true); Loader.Frame(); Level.Right.SetB(false);
-        Loader.Frames(60);
-        Level.Right.SetB(true); Loader.Frame(); Level.Right.SetB(false);
-        Loader.Frames(90);
+        Level.Press(Level.Right.SetB, 60);
+        Level.Press(Level.Right.SetB, 90);
     }
 
     // The AP gun in the left hand: barrel mounted at the hip, aimed at player 2's chest, one tap.

@@ -45,6 +45,16 @@ public static class SwordKit
         return root;
     }
 
+    // A spear item (its barcode tells one spear or three) held in the hand inside the sword's spear zone.
+    public static GameObject Spears(Hand hand, GameObject sword, string barcode)
+    {
+        GameObject item = Level.Item("Spears", barcode);
+        item.AddComponent<BoxCollider>().size = Vector3.one * 0.1f;
+        Level.Hold(hand, item);
+        item.transform.position = Level.Find(sword.transform, "ThunderSpearZone").position;
+        return item;
+    }
+
     static Transform Part(string name, Transform parent, Vector3 local, Vector3 scale)
     {
         GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);

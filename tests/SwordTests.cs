@@ -30,13 +30,7 @@ public class SwordTests
     static int Shots(string source) =>
         Object.FindObjectsOfType<AudioSource>().Where(s => s.name == source).Sum(s => s.OneShots.Count);
 
-    void Tap(int after = 1)
-    {
-        level.Right.SetB(true);
-        Loader.Frame();
-        level.Right.SetB(false);
-        Loader.Frames(after);
-    }
+    void Tap(int after = 1) => Level.Press(level.Right.SetB, after);
 
     static void Until(float time) { while (Time.time < time) Loader.Frame(); }
 
@@ -120,14 +114,7 @@ public class SwordTests
     }
 
     // A spear item in the left hand, held inside the sword's spear zone.
-    GameObject SpearItem(string barcode)
-    {
-        GameObject item = Level.Item("Spears", barcode);
-        item.AddComponent<BoxCollider>().size = Vector3.one * 0.1f;
-        Level.Hold(level.Rig.physicsRig.leftHand, item);
-        item.transform.position = Of("ThunderSpearZone").position;
-        return item;
-    }
+    GameObject SpearItem(string barcode) => SwordKit.Spears(level.Rig.physicsRig.leftHand, sword, barcode);
 
     [Fact]
     public void Job7_X3LoadsThreeSpears_BFiresThem_BAgainBlowsThemUpAtTheWall()
