@@ -186,7 +186,7 @@ namespace AOTPack
         }
 
         // ---------- utilities ----------
-        static Transform FindDeep(Transform parent, string name)
+        internal static Transform FindDeep(Transform parent, string name)
         {
             for (int i = 0; i < parent.childCount; i++)
             {

@@ -111,15 +111,5 @@ sealed class Level
     public static List<float> Heard(string clip) => UnityEngine.Object.FindObjectsOfType<AudioSource>()
         .SelectMany(s => s.OneShots).Where(o => o.Clip.name == clip).Select(o => o.Volume).ToList();
 
-    public static Transform Find(Transform parent, string name)
-    {
-        for (int i = 0; i < parent.childCount; i++)
-        {
-            Transform c = parent.GetChild(i);
-            if (c.name == name) return c;
-            Transform found = Find(c, name);
-            if (found != null) return found;
-        }
-        return null;
-    }
+    public static Transform Find(Transform parent, string name) => Main.FindDeep(parent, name);
 }
