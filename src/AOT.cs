@@ -27,7 +27,7 @@ internal static class OdmMenu
     /// </summary>
     private static void FloatSetting(Page page, string name, MelonPreferences_Entry<float> pref, float step)
     {
-        page.CreateFloat(name, Color.white, pref.Value, step, -Unlimited, Unlimited, (Action<float>)delegate(float v)
+        page.CreateFloat(name, Color.white, pref.Value, step, -Unlimited, Unlimited, delegate(float v)
         {
             // The entry is updated before saving, so the file holds the value just chosen.
             pref.Value = v;
@@ -43,178 +43,177 @@ internal static class OdmMenu
     /// </summary>
     public static void Build(Prefs p)
     {
-        Page page = Page.Root.CreatePage("ODM Gear", new Color(0.3f, 0.8f, 1f));
-        Page page2 = page.CreatePage("Hook", Color.white);
-        FloatSetting(page2, "Hook Range (m)", p.MaxRange, 5f);
-        FloatSetting(page2, "Hook Speed (m/s)", p.HookFlightSpeed, 5f);
-        FloatSetting(page2, "Reel Speed", p.ReelSpeed, 1f);
-        Page page3 = page.CreatePage("Aim", Color.white);
-        FloatSetting(page3, "Aim Left / Right (deg)", p.AimYaw, 0.5f);
-        FloatSetting(page3, "Aim Down / Up (deg)", p.AimPitch, 0.5f);
-        Page page4 = page.CreatePage("AP Gun", Color.white);
-        FloatSetting(page4, "Tap Time (s)", p.ApTapSeconds, 0.05f);
-        FloatSetting(page4, "Knockback", p.ApKnockback, 1f);
-        FloatSetting(page4, "Recoil (Hand Twist)", p.ApRecoilTwist, 0.5f);
-        FloatSetting(page4, "Recoil Push (Body)", p.ApRecoil, 0.5f);
-        page4.CreateBool("Bullet Hurts You", Color.white, p.ApHurtsPlayer.Value, (Action<bool>)delegate(bool v)
+        Page root = Page.Root.CreatePage("ODM Gear", new Color(0.3f, 0.8f, 1f));
+        Page hook = root.CreatePage("Hook", Color.white);
+        FloatSetting(hook, "Hook Range (m)", p.MaxRange, 5f);
+        FloatSetting(hook, "Hook Speed (m/s)", p.HookFlightSpeed, 5f);
+        FloatSetting(hook, "Reel Speed", p.ReelSpeed, 1f);
+        Page aim = root.CreatePage("Aim", Color.white);
+        FloatSetting(aim, "Aim Left / Right (deg)", p.AimYaw, 0.5f);
+        FloatSetting(aim, "Aim Down / Up (deg)", p.AimPitch, 0.5f);
+        Page apGun = root.CreatePage("AP Gun", Color.white);
+        FloatSetting(apGun, "Tap Time (s)", p.ApTapSeconds, 0.05f);
+        FloatSetting(apGun, "Knockback", p.ApKnockback, 1f);
+        FloatSetting(apGun, "Recoil (Hand Twist)", p.ApRecoilTwist, 0.5f);
+        FloatSetting(apGun, "Recoil Push (Body)", p.ApRecoil, 0.5f);
+        apGun.CreateBool("Bullet Hurts You", Color.white, p.ApHurtsPlayer.Value, delegate(bool v)
         {
             p.ApHurtsPlayer.Value = v;
             MelonPreferences.Save();
         });
-        FloatSetting(page4, "Bullet Damage (%)", p.ApPelletDamage, 1f);
-        page4.CreateBool("Muzzle Flash + Trail", Color.white, p.ApFx.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(apGun, "Bullet Damage (%)", p.ApPelletDamage, 1f);
+        apGun.CreateBool("Muzzle Flash + Trail", Color.white, p.ApFx.Value, delegate(bool v)
         {
             p.ApFx.Value = v;
             MelonPreferences.Save();
         });
-        FloatSetting(page4, "Flash Size", p.ApFlashSize, 0.25f);
-        page4.CreateBool("Grapple Offset", Color.white, p.ApGrappleOffset.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(apGun, "Flash Size", p.ApFlashSize, 0.25f);
+        apGun.CreateBool("Grapple Offset", Color.white, p.ApGrappleOffset.Value, delegate(bool v)
         {
             p.ApGrappleOffset.Value = v;
             MelonPreferences.Save();
         });
-        FloatSetting(page4, "Grapple Yaw (deg)", p.ApGrappleYaw, 0.5f);
-        FloatSetting(page4, "Grapple Pitch (deg)", p.ApGrapplePitch, 0.5f);
-        page4.CreateBool("Crosshair", Color.white, p.ApCrosshair.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(apGun, "Grapple Yaw (deg)", p.ApGrappleYaw, 0.5f);
+        FloatSetting(apGun, "Grapple Pitch (deg)", p.ApGrapplePitch, 0.5f);
+        apGun.CreateBool("Crosshair", Color.white, p.ApCrosshair.Value, delegate(bool v)
         {
             p.ApCrosshair.Value = v;
             MelonPreferences.Save();
         });
-        FloatSetting(page4, "Crosshair Size", p.ApCrosshairSize, 0.25f);
-        FloatSetting(page4, "Blood Amount", p.ApBlood, 0.25f);
-        Page page5 = page.CreatePage("Reverse Grip", Color.white);
-        FloatSetting(page5, "Double-Tap Window (s)", p.FlipTapWindow, 0.05f);
+        FloatSetting(apGun, "Crosshair Size", p.ApCrosshairSize, 0.25f);
+        FloatSetting(apGun, "Blood Amount", p.ApBlood, 0.25f);
+        Page reverseGrip = root.CreatePage("Reverse Grip", Color.white);
+        FloatSetting(reverseGrip, "Double-Tap Window (s)", p.FlipTapWindow, 0.05f);
         // The axis is a float and steps by 1. The menu does not limit it to 0, 1 or 2, and a
         // fractional saved value stays fractional.
-        FloatSetting(page5, "Flip Axis (0 X, 1 Y, 2 Z)", p.FlipAxis, 1f);
-        Page page6 = page.CreatePage("Body Flip", Color.white);
-        page6.CreateBool("Enabled", Color.white, p.FlipEnabled.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(reverseGrip, "Flip Axis (0 X, 1 Y, 2 Z)", p.FlipAxis, 1f);
+        Page bodyFlip = root.CreatePage("Body Flip", Color.white);
+        bodyFlip.CreateBool("Enabled", Color.white, p.FlipEnabled.Value, delegate(bool v)
         {
             p.FlipEnabled.Value = v;
             MelonPreferences.Save();
         });
-        page6.CreateBool("Flip On Ground Too", Color.white, p.FlipOnGround.Value, (Action<bool>)delegate(bool v)
+        bodyFlip.CreateBool("Flip On Ground Too", Color.white, p.FlipOnGround.Value, delegate(bool v)
         {
             p.FlipOnGround.Value = v;
             MelonPreferences.Save();
         });
-        FloatSetting(page6, "Max Speed (deg/s)", p.FlipMaxSpeed, 30f);
-        FloatSetting(page6, "Stick Deadzone", p.FlipDeadzone, 0.05f);
-        FloatSetting(page6, "Response (deg/s2)", p.FlipResponse, 100f);
-        FloatSetting(page6, "Turn Speed (deg/s)", p.FlipTurnSpeed, 30f);
-        Page page7 = page.CreatePage("AP Gun S4", Color.white);
-        FloatSetting(page7, "Magazine Size", p.S4MagSize, 1f);
-        FloatSetting(page7, "Bullet Damage (%)", p.S4Damage, 1f);
-        FloatSetting(page7, "Recoil (x)", p.S4Recoil, 0.1f);
-        Page page8 = page.CreatePage("Line Physics", Color.white);
-        page8.CreateBool("Real Rope", Color.white, p.RopePhysics.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(bodyFlip, "Max Speed (deg/s)", p.FlipMaxSpeed, 30f);
+        FloatSetting(bodyFlip, "Stick Deadzone", p.FlipDeadzone, 0.05f);
+        FloatSetting(bodyFlip, "Response (deg/s2)", p.FlipResponse, 100f);
+        FloatSetting(bodyFlip, "Turn Speed (deg/s)", p.FlipTurnSpeed, 30f);
+        Page s4 = root.CreatePage("AP Gun S4", Color.white);
+        FloatSetting(s4, "Magazine Size", p.S4MagSize, 1f);
+        FloatSetting(s4, "Bullet Damage (%)", p.S4Damage, 1f);
+        FloatSetting(s4, "Recoil (x)", p.S4Recoil, 0.1f);
+        Page linePhysics = root.CreatePage("Line Physics", Color.white);
+        linePhysics.CreateBool("Real Rope", Color.white, p.RopePhysics.Value, delegate(bool v)
         {
             p.RopePhysics.Value = v;
             MelonPreferences.Save();
         });
-        page8.CreateBool("AP Auto Reel", Color.white, p.ApAutoReel.Value, (Action<bool>)delegate(bool v)
+        linePhysics.CreateBool("AP Auto Reel", Color.white, p.ApAutoReel.Value, delegate(bool v)
         {
             p.ApAutoReel.Value = v;
             MelonPreferences.Save();
         });
-        FloatSetting(page8, "Pull Ratio (m per m)", p.PullRatio, 0.5f);
-        FloatSetting(page8, "Pull Lift", p.PullLift, 1f);
-        FloatSetting(page8, "Pull Heaviness", p.PullResistance, 5f);
-        Page page9 = page.CreatePage("Multiplayer", Color.white);
-        page9.CreateBool("Share With Lobby", Color.white, p.NetSync.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(linePhysics, "Pull Ratio (m per m)", p.PullRatio, 0.5f);
+        FloatSetting(linePhysics, "Pull Lift", p.PullLift, 1f);
+        FloatSetting(linePhysics, "Pull Heaviness", p.PullResistance, 5f);
+        Page multiplayer = root.CreatePage("Multiplayer", Color.white);
+        multiplayer.CreateBool("Share With Lobby", Color.white, p.NetSync.Value, delegate(bool v)
         {
             p.NetSync.Value = v;
             MelonPreferences.Save();
         });
-        page9.CreateBool("Hurt Other Players", Color.white, p.NetDamage.Value, (Action<bool>)delegate(bool v)
+        multiplayer.CreateBool("Hurt Other Players", Color.white, p.NetDamage.Value, delegate(bool v)
         {
             p.NetDamage.Value = v;
             MelonPreferences.Save();
         });
-        Page page10 = page.CreatePage("Thunder Spear", Color.white);
-        Page page11 = page10.CreatePage("Flight + Thread", Color.white);
-        FloatSetting(page11, "Flight Speed (m/s)", p.ThunderSpeed, 5f);
-        FloatSetting(page11, "Spread When Several (deg)", p.ThunderSpread, 0.5f);
-        FloatSetting(page11, "Prime Delay After Release (s)", p.ThunderPrime, 0.05f);
-        FloatSetting(page11, "Auto Explode After Landing (s, 0 off)", p.ThunderAutoFuse, 0.5f);
-        page11.CreateBool("Aim From Controller", Color.white, p.ThunderAimController.Value, (Action<bool>)delegate(bool v)
+        Page thunder = root.CreatePage("Thunder Spear", Color.white);
+        Page flight = thunder.CreatePage("Flight + Thread", Color.white);
+        FloatSetting(flight, "Flight Speed (m/s)", p.ThunderSpeed, 5f);
+        FloatSetting(flight, "Spread When Several (deg)", p.ThunderSpread, 0.5f);
+        FloatSetting(flight, "Prime Delay After Release (s)", p.ThunderPrime, 0.05f);
+        FloatSetting(flight, "Auto Explode After Landing (s, 0 off)", p.ThunderAutoFuse, 0.5f);
+        flight.CreateBool("Aim From Controller", Color.white, p.ThunderAimController.Value, delegate(bool v)
         {
             p.ThunderAimController.Value = v;
             MelonPreferences.Save();
         });
-        Page page12 = page10.CreatePage("Blast", Color.white);
-        FloatSetting(page12, "Radius (m)", p.ThunderRadius, 0.5f);
+        Page blast = thunder.CreatePage("Blast", Color.white);
+        FloatSetting(blast, "Radius (m)", p.ThunderRadius, 0.5f);
         // Steps by 100 because the value is a percentage: one press changes centre damage by a
         // full 100%.
-        FloatSetting(page12, "Damage At Centre (%)", p.ThunderDamage, 100f);
-        FloatSetting(page12, "Falloff To Edge (0 to 1)", p.ThunderFalloff, 0.1f);
-        FloatSetting(page12, "Force (m/s)", p.ThunderForce, 1f);
-        FloatSetting(page12, "Upward Throw", p.ThunderLift, 0.1f);
-        page12.CreateBool("Through Walls", Color.white, p.ThunderThroughWalls.Value, (Action<bool>)delegate(bool v)
+        FloatSetting(blast, "Damage At Centre (%)", p.ThunderDamage, 100f);
+        FloatSetting(blast, "Falloff To Edge (0 to 1)", p.ThunderFalloff, 0.1f);
+        FloatSetting(blast, "Force (m/s)", p.ThunderForce, 1f);
+        FloatSetting(blast, "Upward Throw", p.ThunderLift, 0.1f);
+        blast.CreateBool("Through Walls", Color.white, p.ThunderThroughWalls.Value, delegate(bool v)
         {
             p.ThunderThroughWalls.Value = v;
             MelonPreferences.Save();
         });
-        Page page13 = page10.CreatePage("Who It Hurts", Color.white);
-        page13.CreateBool("Kills NPCs", Color.white, p.ThunderKillsNpcs.Value, (Action<bool>)delegate(bool v)
+        Page targets = thunder.CreatePage("Who It Hurts", Color.white);
+        targets.CreateBool("Kills NPCs", Color.white, p.ThunderKillsNpcs.Value, delegate(bool v)
         {
             p.ThunderKillsNpcs.Value = v;
             MelonPreferences.Save();
         });
-        page13.CreateBool("Kills Other Players", Color.white, p.ThunderKillsPlayers.Value, (Action<bool>)delegate(bool v)
+        targets.CreateBool("Kills Other Players", Color.white, p.ThunderKillsPlayers.Value, delegate(bool v)
         {
             p.ThunderKillsPlayers.Value = v;
             MelonPreferences.Save();
         });
-        page13.CreateBool("Kills You", Color.white, p.ThunderHurtsPlayer.Value, (Action<bool>)delegate(bool v)
+        targets.CreateBool("Kills You", Color.white, p.ThunderHurtsPlayer.Value, delegate(bool v)
         {
             p.ThunderHurtsPlayer.Value = v;
             MelonPreferences.Save();
         });
-        page13.CreateBool("Breaks Objects", Color.white, p.ThunderBreaksObjects.Value, (Action<bool>)delegate(bool v)
+        targets.CreateBool("Breaks Objects", Color.white, p.ThunderBreaksObjects.Value, delegate(bool v)
         {
             p.ThunderBreaksObjects.Value = v;
             MelonPreferences.Save();
         });
-        Page page14 = page10.CreatePage("Look + Sound", Color.white);
-        FloatSetting(page14, "Fireball Size (x)", p.ThunderVisualScale, 0.25f);
-        FloatSetting(page14, "Explosion Volume (x)", p.ThunderVolume, 0.25f);
-        Page page15 = page.CreatePage("Movement", Color.white);
-        FloatSetting(page15, "Steer Strength", p.SteerAccel, 1f);
-        FloatSetting(page15, "Line + Gas Lift", p.UpwardLiftAccel, 1f);
-        FloatSetting(page15, "Max Upward Speed", p.MaxUpwardSpeed, 1f);
-        Page page16 = page.CreatePage("Sound", Color.white);
-        FloatSetting(page16, "Sound Loudness", p.SfxLoudness, 0.25f);
+        Page looks = thunder.CreatePage("Look + Sound", Color.white);
+        FloatSetting(looks, "Fireball Size (x)", p.ThunderVisualScale, 0.25f);
+        FloatSetting(looks, "Explosion Volume (x)", p.ThunderVolume, 0.25f);
+        Page movement = root.CreatePage("Movement", Color.white);
+        FloatSetting(movement, "Steer Strength", p.SteerAccel, 1f);
+        FloatSetting(movement, "Line + Gas Lift", p.UpwardLiftAccel, 1f);
+        FloatSetting(movement, "Max Upward Speed", p.MaxUpwardSpeed, 1f);
+        Page sound = root.CreatePage("Sound", Color.white);
+        FloatSetting(sound, "Sound Loudness", p.SfxLoudness, 0.25f);
     }
 }
 internal static class Synth
 {
     /// <summary>
-    /// Samples per second for the generated sound. Click divides by the literal 22050, so a change
-    /// here must be made there too.
+    /// Samples per second for the generated sound.
     /// </summary>
     public const int Rate = 22050;
 
     public static float[] Click()
     {
         // 3307 samples at 22050 per second is about 0.15 s of sound.
-        double num = 3307.0;
-        float[] array = new float[(int)num];
-        for (int i = 0; (double)i < num; i++)
+        int length = 3307;
+        float[] samples = new float[length];
+        for (int i = 0; i < length; i++)
         {
-            float num2 = (float)i / 22050f;
+            float t = (float)i / Rate;
             // The first tap is a sine that fades with exp(-90t). At t = 0.07 s it is down to about
             // e^-6.3, roughly 0.2% of its start.
-            float num3 = (float)(Math.Sin(13823.00767579509 * (double)num2) * Math.Exp(-num2 * 90f));
-            float num4 = num2 - 0.07f;
+            float first = (float)(Math.Sin(13823.00767579509 * t) * Math.Exp(-t * 90f));
+            float t2 = t - 0.07f;
             // The second tap begins 0.07 s in. Before that it is held at zero so it adds nothing,
             // which gives two separate clicks.
-            float num5 = ((num4 > 0f) ? ((float)(Math.Sin(9424.77796076938 * (double)num4) * Math.Exp(-num4 * 90f))) : 0f);
-            array[i] = num3 + num5;
+            float second = t2 > 0f ? (float)(Math.Sin(9424.77796076938 * t2) * Math.Exp(-t2 * 90f)) : 0f;
+            samples[i] = first + second;
         }
         // The two taps barely overlap, so their summed peak is set here rather than assumed.
-        Normalize(array, 0.7f);
-        return array;
+        Normalize(samples, 0.7f);
+        return samples;
     }
 
     /// <summary>
@@ -224,20 +223,20 @@ internal static class Synth
     /// </summary>
     private static void Normalize(float[] data, float peak)
     {
-        float num = 0f;
+        float loudest = 0f;
         foreach (float value in data)
         {
-            num = Math.Max(num, Math.Abs(value));
+            loudest = Math.Max(loudest, Math.Abs(value));
         }
-        if (num < 1E-06f)
+        if (loudest < 1E-06f)
         {
             return;
         }
         // With a loudest sample of 0.35 and peak 0.7, every sample is doubled.
-        float num2 = peak / num;
-        for (int j = 0; j < data.Length; j++)
+        float scale = peak / loudest;
+        for (int i = 0; i < data.Length; i++)
         {
-            data[j] *= num2;
+            data[i] *= scale;
         }
     }
 }
