@@ -132,7 +132,7 @@ namespace AOTPack
             ReleaseImpales(st);
 
             if (st.HasBlades)
-                SpawnDebrisBundle(st, SelfHitDistance);
+                SpawnDebrisBundle(st, 0.4f);
 
             foreach (var ch in st.Chunks)
             {
@@ -226,7 +226,7 @@ namespace AOTPack
             if (rb == null)
                 rb = debris.Go.AddComponent<Rigidbody>();
             rb.isKinematic = false;
-            rb.mass = SelfHitDistance;
+            rb.mass = 0.4f;
             rb.useGravity = true;
 
             Vector3 vel = sourceRb != null ? sourceRb.velocity : Vector3.zero;
@@ -290,7 +290,7 @@ namespace AOTPack
             float life = P.DebrisLifetime.Value;
             if (float.IsNaN(life))
                 life = 8f;
-            debris.RestoreAt = Time.time + BladeBoxSizeMultiplier;
+            debris.RestoreAt = Time.time + 1.5f;
             debris.DestroyAt = Time.time + life;
             _debris.Add(debris);
         }
@@ -383,7 +383,7 @@ namespace AOTPack
             if (toEye.sqrMagnitude < 0.000001f) return;
             // Scale grows linearly with distance, which keeps the apparent size fixed. At 10 m it
             // is ten times its size at 1 m.
-            float scale = toEye.magnitude * FlashBase * P.ApCrosshairSize.Value;
+            float scale = toEye.magnitude * 0.03f * P.ApCrosshairSize.Value;
 
             x.transform.SetPositionAndRotation(point, Quaternion.LookRotation(toEye));
             x.transform.localScale = Vector3.one * scale;
@@ -492,7 +492,7 @@ namespace AOTPack
                 if (r != null && r.sharedMaterial != null) { template = r.sharedMaterial; break; }
             if (template == null) return null;  // nothing to imitate yet; retry next tick
 
-            Color orange = new Color(1f, PushDelay, ThunderRadiusOfSpear, 1f);   // red-orange mark
+            Color orange = new Color(1f, 0.1f, 0.08f, 1f);   // red-orange mark
             _crossMat = new Material(template) { name = "ODMGear_Crosshair" };
             // No texture, so the tint shows as it is.
             _crossMat.mainTexture = null;

@@ -202,7 +202,7 @@ namespace AOTPack
                     if (t >= 1f) { UnityEngine.Object.Destroy(b.Ring); b.Ring = null; }
                     else
                     {
-                        float w = b.Size * BladeBoxSizeMultiplier * EaseOut(t);
+                        float w = b.Size * 1.5f * EaseOut(t);
                         // Ring height thins linearly, floored at 0.02. A Size 8 ring starts 0.4
                         // tall.
                         b.Ring.transform.localScale = new Vector3(w, Mathf.Max(0.02f, b.Size * 0.05f * (1f - t)), w);
@@ -372,9 +372,9 @@ namespace AOTPack
                          || (ignoreRoot != null && t.root == ignoreRoot);
                 if (!skip) { result = hit; return true; }
 
-                // Each restart begins FlashBase beyond the skipped hit, so the returned hit's
+                // Each restart begins 3 cm beyond the skipped hit, so the returned hit's
                 // distance counts from the last restart point, not from the original origin.
-                float step = hit.distance + FlashBase;
+                float step = hit.distance + 0.03f;
                 o = o + dir * step;
                 left -= step;
             }
@@ -435,10 +435,10 @@ namespace AOTPack
             {
                 // An unlocked hook sags fully. With RopePhysics the sag follows spare rope:
                 // RopeLen 30 at distance 27 gives 3/30*6 = 0.6. Otherwise the sag fades linearly
-                // to zero over SelfHitDistance seconds after locking.
+                // to zero over 0.4 s after locking.
                 float slack = !w.Locked ? 1f : P.RopePhysics.Value
                     ? Mathf.Clamp01((w.RopeLen - len) / Mathf.Max(0.5f, w.RopeLen) * 6f)
-                    : Mathf.Clamp01(1f - (Time.time - w.LockTime) / SelfHitDistance);
+                    : Mathf.Clamp01(1f - (Time.time - w.LockTime) / 0.4f);
                 DrawCable(w, from, w.HookPos, slack);
                 return;
             }
@@ -541,11 +541,11 @@ namespace AOTPack
             Vector3 dir = span / len;
 
             const float maxStretch = 1.02f;        // 2% longer cap
-            // Networked games use at most 8 pieces of at least 4 m each; otherwise MaxSegments
-            // pieces of at least 2 m. A 30 m networked cable steps 4 m, with interior points at 4
+            // Networked games use at most LobbyMaxSegments pieces of at least LobbyMinSegmentLength
+            // each; otherwise MaxSegments pieces of at least MinSegmentLength. A 30 m networked cable steps 4 m, with interior points at 4
             // to 28 m: 9 points, 8 pieces.
-            int maxSeg = _fusionNetworked ? 8 : MaxSegments;
-            float step = Mathf.Max(_fusionNetworked ? 4f : 2f, len / maxSeg);
+            int maxSeg = _fusionNetworked ? LobbyMaxSegments : MaxSegments;
+            float step = Mathf.Max(_fusionNetworked ? LobbyMinSegmentLength : MinSegmentLength, len / maxSeg);
             float sag = slack * Mathf.Min(1.2f, len * 0.04f);
 
             var pts = _pts;

@@ -154,7 +154,7 @@ public partial class Main : MelonMod
         gun.Flash.transform.localPosition = new Vector3(0f, 0f, width * 1.1f / sz);
         gun.Flash.SetActive(true);
         // UpdateFx switches it off once this time has passed.
-        _flashes.Add((gun.Flash, Time.time + 0.05f));     // flash lifetime
+        _flashes.Add((gun.Flash, Time.time + FlashSeconds));
     }
 
     /// <summary>Turn off muzzle flashes whose lifetime ran out.</summary>
@@ -210,12 +210,12 @@ public partial class Main : MelonMod
         MelonPreferences_Entry<T> u<T>(string identifier, T value, string description) => cat.CreateEntry(identifier, value, null, description);
         P = new Prefs
         {
-            MaxRange = u("MaxRange", BulletRange, "How far a hook can reach (meters). Also in BoneMenu."),
+            MaxRange = u("MaxRange", 60f, "How far a hook can reach (meters). Also in BoneMenu."),
             HookFlightSpeed = u("HookFlightSpeed", 40f, "How fast the hook flies to the target (m/s). Also in BoneMenu."),
             ReelAccel = u("ReelAcceleration", 25f, "How hard the wire pulls you once locked on."),
             ReelSpeed = u("ReelSpeed", 16f, "How fast the wire reels you in (m/s). Also in BoneMenu."),
             StopDistance = u("StopDistance", 2.0f, "Stop pulling you when this close to the anchor (meters)."),
-            GasAccel = u("GasAcceleration", RopeMaxStep, "Push from the A button gas boost."),
+            GasAccel = u("GasAcceleration", 30f, "Push from the A button gas boost."),
             GasUsesHead = u("GasFollowsHead", true, "true: boost goes where you look. false: where the right hand points."),
             AimPitch = u("AimPitchDegrees", 0f, "Aim offset: up (+) or down (-). Also in BoneMenu."),
             AimYaw = u("AimYawDegrees", 0f, "Aim offset: right (+) or left (-). Also in BoneMenu."),

@@ -252,7 +252,7 @@ namespace AOTPack
         void NetUpdate()
         {
             if (!NetActive || Time.unscaledTime < _nextNetSync) return;
-            _nextNetSync = Time.unscaledTime + PushDelay;
+            _nextNetSync = Time.unscaledTime + 0.1f;
             try { NetSyncHand(_left, 0); NetSyncHand(_right, 1); }
             catch (Exception e) { NetWarn("update", e); }
         }

@@ -433,7 +433,7 @@ namespace AOTPack
                 Mesh cross = GetCrossMesh();
                 Material glow = GetFxMaterial(fxFrom);
                 if (cross != null && glow != null)
-                    MakeFxShape("Streak", go.transform, glow, cross).transform.localScale = new Vector3(0.05f, 0.05f, SelfHitDistance);
+                    MakeFxShape("Streak", go.transform, glow, cross).transform.localScale = new Vector3(0.05f, 0.05f, 0.4f);
             }
             // Point the copy along its flight.
             go.transform.rotation = turn * go.transform.rotation;
@@ -585,8 +585,8 @@ namespace AOTPack
                 // The trail is the distance flown plus PushDelay, kept between 0.05 and 3 m and
                 // centred half its length behind the spear; after 5 m it is 3 m long, centred 1.5
                 // m back.
-                float head = Mathf.Max(0.05f, Mathf.Min(t.Traveled + PushDelay, 3f));
-                StretchShape(t.Trail, t.Pos - t.Dir * (head * 0.5f), t.Dir, head, FlashBase);
+                float head = Mathf.Max(0.05f, Mathf.Min(t.Traveled + PushDelay, SpearTrailLength));
+                StretchShape(t.Trail, t.Pos - t.Dir * (head * 0.5f), t.Dir, head, 0.03f);
             }
             if (t.Wire == null || t.Primed) return;
             Vector3 anchor = t.WireFrom != null ? t.WireFrom.position : t.Pos;
@@ -701,10 +701,10 @@ namespace AOTPack
         {
             Vector3 d = to - from;
             float dist = d.magnitude;
-            // Points under 30 cm away skip the ray, so the ray length dist - PushDelay stays
-            // positive when PushDelay is under 0.3 m.
+            // Points under 30 cm away skip the ray, so the ray, 10 cm short of the point, keeps a
+            // positive length.
             if (dist < 0.3f) return false;
-            return Physics.Raycast(from, d / dist, dist - PushDelay, ~0, QueryTriggerInteraction.Ignore);
+            return Physics.Raycast(from, d / dist, dist - 0.1f, ~0, QueryTriggerInteraction.Ignore);
         }
     }
 }

@@ -241,7 +241,7 @@ namespace AOTPack
         private static void SetSynth(Sfx sfx, float[] data)
         {
             // Synthesized data is always mono at 22050 Hz.
-            sfx.Raw = data; sfx.Channels = 1; sfx.Rate = 22050;
+            sfx.Raw = data; sfx.Channels = 1; sfx.Rate = Synth.Rate;
         }
 
         // Shared prologue: guard on no-clip first (before any source is created), then
@@ -406,7 +406,7 @@ namespace AOTPack
             SwordState st = w.Sword;
             if (!w.Holding || st == null || st.Root == null) return;
             if (Time.unscaledTime < w.BladeBoxNextCheck) return;
-            w.BladeBoxNextCheck = Time.unscaledTime + (_fusionNetworked ? 0.05f : BladeBoxInterval);
+            w.BladeBoxNextCheck = Time.unscaledTime + (_fusionNetworked ? LobbyBladeBoxInterval : BladeBoxInterval);
 
             // NeedExit latches while the handle stays in a box, so blades are drawn once per
             // entry. It is cleared only after the handle leaves.
