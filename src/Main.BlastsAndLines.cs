@@ -455,7 +455,7 @@ namespace AOTPack
             }
         }
 
-        // v2.5.5: refresh the world point a locked hook is stuck to. Moving
+        // Refresh the world point a locked hook is stuck to. Moving
         // anchors stay pinned; a despawned one releases.
         private bool RefreshAnchor(Wire w)
         {
@@ -616,12 +616,11 @@ namespace AOTPack
             if (!w.Active || !w.Locked || !RefreshAnchor(w)) return;
             // Gun wires reel only with ApAutoReel on.
             if (w.Gun != null && !P.ApAutoReel.Value) return;
-            RigManager rm = _rig;
-            PhysTorso torso = rm.physicsRig.torso;
-            Rigidbody cap = torso != null ? torso._pelvisRb : null;
-            if (cap == null) return;
+            PhysTorso torso = _rig.physicsRig.torso;
+            Rigidbody pelvis = torso != null ? torso._pelvisRb : null;
+            if (pelvis == null) return;
 
-            Vector3 toAnchor = w.Anchor - cap.position;
+            Vector3 toAnchor = w.Anchor - pelvis.position;
             float dist = toAnchor.magnitude;
             // Inside StopDistance there is no pull and no rope shortening.
             if (dist < P.StopDistance.Value) return;
@@ -631,7 +630,7 @@ namespace AOTPack
 
             // Pull only while the player is not already closing in faster
             // than the reel speed.
-            if (Vector3.Dot(cap.velocity, dir) > P.ReelSpeed.Value) return;
+            if (Vector3.Dot(pelvis.velocity, dir) > P.ReelSpeed.Value) return;
 
             AddForceToAll(_bodyParts, dir * P.ReelAccel.Value);
         }
@@ -668,12 +667,12 @@ namespace AOTPack
         // SteerMaxSpeed along the push direction.
         private void ApplySteer()
         {
-            BaseController beam = _rig.controllerRig.leftController;
-            if (beam == null || P.SteerAccel.Value <= 0.01f) return;
+            BaseController controller = _rig.controllerRig.leftController;
+            if (controller == null || P.SteerAccel.Value <= 0.01f) return;
             bool wire = _left.Active || _right.Active;
             bool boost = _gasBoostHeld && (_left.Holding || _right.Holding);
             if (!wire && !boost) return;
-            Vector2 stick = beam.GetThumbStickAxis();
+            Vector2 stick = controller.GetThumbStickAxis();
             // Dead zone of 0.15 stick magnitude.
             if (stick.magnitude < 0.15f) return;
             Transform head = _rig.physicsRig.m_head;

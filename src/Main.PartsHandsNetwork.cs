@@ -24,9 +24,9 @@ namespace AOTPack
             if (PartsMissing() || _bladeBoxes.Count < 2)
                 foreach (var pl in UnityEngine.Object.FindObjectsOfType<Il2CppSLZ.Marrow.Pool.Poolee>()) if (pl != null && pl.SpawnableCrate != null && pl.SpawnableCrate.Barcode != null)
                 {
-                    var bc = pl.SpawnableCrate.Barcode.ID ?? "";
-                    if (bc.IndexOf("ODMFord", StringComparison.OrdinalIgnoreCase) >= 0
-                        || bc.IndexOf("APFord", StringComparison.OrdinalIgnoreCase) >= 0) Assign(pl.transform);
+                    var barcode = pl.SpawnableCrate.Barcode.ID ?? "";
+                    if (barcode.IndexOf("ODMFord", StringComparison.OrdinalIgnoreCase) >= 0
+                        || barcode.IndexOf("APFord", StringComparison.OrdinalIgnoreCase) >= 0) Assign(pl.transform);
                 }
             PrepareCable(_left); PrepareCable(_right);
         }
@@ -61,15 +61,15 @@ namespace AOTPack
                     if (at < 0)
                     {
                         _bladeBoxes.Add(c);
-                        var bc2 = c.GetComponentInChildren<BoxCollider>(true);
-                        _bladeBoxColliders.Add(bc2);
-                        EnlargeBladeBox(bc2);
+                        var box = c.GetComponentInChildren<BoxCollider>(true);
+                        _bladeBoxColliders.Add(box);
+                        EnlargeBladeBox(box);
                     }
                     else if (at < _bladeBoxColliders.Count && _bladeBoxColliders[at] == null)
                     {
-                        var bc3 = c.GetComponentInChildren<BoxCollider>(true);
-                        _bladeBoxColliders[at] = bc3; // collider was replaced; stretch the new one too
-                        EnlargeBladeBox(bc3);
+                        var box = c.GetComponentInChildren<BoxCollider>(true);
+                        _bladeBoxColliders[at] = box; // collider was replaced; stretch the new one too
+                        EnlargeBladeBox(box);
                     }
                 }
                 // Recurses through the whole subtree, including children of blade boxes.
@@ -175,12 +175,12 @@ namespace AOTPack
         static bool IsHoldingSword(GameObject held)
         {
             if (held == null) return false;
-            var bc = "";
+            var barcode = "";
             var pl = held.GetComponentInParent<Poolee>();
-            if (pl != null && pl.SpawnableCrate != null && pl.SpawnableCrate.Barcode != null) bc = pl.SpawnableCrate.Barcode.ID ?? "";
+            if (pl != null && pl.SpawnableCrate != null && pl.SpawnableCrate.Barcode != null) barcode = pl.SpawnableCrate.Barcode.ID ?? "";
             // A barcode match decides at once. Otherwise "ODM" and "Sword" must both appear
             // somewhere in the root name plus the held object's name.
-            if (bc.IndexOf("ODMSword", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            if (barcode.IndexOf("ODMSword", StringComparison.OrdinalIgnoreCase) >= 0) return true;
             var nm = held.transform.root.name + " " + held.name;
             return nm.IndexOf("ODM", StringComparison.OrdinalIgnoreCase) >= 0 && nm.IndexOf("Sword", StringComparison.OrdinalIgnoreCase) >= 0;
         }
@@ -400,16 +400,15 @@ namespace AOTPack
                 // Damage is broadcast to all, and each client applies only its own.
                 if (d.Target != FusionBridge.LocalId) return; // another remote gets theirs
                 if (_localReceiver == null) _localReceiver = _rig.GetComponentInChildren<PlayerDamageReceiver>(true);
-                var rx = _localReceiver;
-                if (rx == null) return;
+                if (_localReceiver == null) return;
                 // Clamp01 passes NaN through unchanged, so NaN has to be rejected first.
                 if (float.IsNaN(d.Fraction)) return;
                 float fraction = Mathf.Clamp01(d.Fraction); // share of max health, at most all of it
                 // With no health component or a non-positive maximum, the fraction is taken of
                 // 100.
-                float maxHp = rx.health != null && rx.health.max_Health > 0f ? rx.health.max_Health : 100f;
-                var col = rx.GetComponentInChildren<Collider>(true); // target the rig's own collider
-                rx.ReceiveAttack(MakeAttack(col, d.Point, d.Normal, d.Dir, fraction * maxHp, HitType));
+                float maxHp = _localReceiver.health != null && _localReceiver.health.max_Health > 0f ? _localReceiver.health.max_Health : 100f;
+                var col = _localReceiver.GetComponentInChildren<Collider>(true); // target the rig's own collider
+                _localReceiver.ReceiveAttack(MakeAttack(col, d.Point, d.Normal, d.Dir, fraction * maxHp, HitType));
             }
             catch (Exception e) { NetWarn("damage", e); }
         }

@@ -183,10 +183,10 @@ namespace AOTPack
                 go.SetActive(true);
                 SphereCollider sc = go.GetComponentInChildren<SphereCollider>(true);
                 CapsuleCollider cc = go.GetComponentInChildren<CapsuleCollider>(true);
-                Vector3 sc3 = go.transform.lossyScale;
+                Vector3 shellScale = go.transform.lossyScale;
                 // The largest axis is used, so a stretched shell gets its widest radius. For
                 // example, scale (0.5, 2, 1) with radius 0.05 gives 0.1.
-                float scale = Mathf.Max(sc3.x, Mathf.Max(sc3.y, sc3.z));
+                float scale = Mathf.Max(shellScale.x, Mathf.Max(shellScale.y, shellScale.z));
                 // A shell with no sphere or capsule gets 2 cm.
                 float r = sc != null ? sc.radius * scale : cc != null ? cc.radius * scale : 0.02f;
                 // The radius stays between 0.005 and 0.1. For
@@ -466,7 +466,7 @@ namespace AOTPack
             if (held == null) return false;
             string barcodeId = "";
             Poolee poolee = held.GetComponentInParent<Poolee>();
-            if (poolee != null && poolee.SpawnableCrate != null && poolee.SpawnableCrate.Barcode != (Barcode)null)
+            if (poolee != null && poolee.SpawnableCrate != null && poolee.SpawnableCrate.Barcode != null)
                 barcodeId = poolee.SpawnableCrate.Barcode.ID ?? "";
             // A matching barcode takes priority, and names are checked only when it doesn't match.
             if (barcodeId.IndexOf("APGun", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
@@ -492,7 +492,7 @@ namespace AOTPack
             if (_guns.TryGetValue(id, out cached) && cached.Root != null) return cached;
             // S4 by the crate barcode, else by the root's name
             Poolee poolee = root.GetComponentInParent<Poolee>();
-            string barcodeId = poolee != null && poolee.SpawnableCrate != null && poolee.SpawnableCrate.Barcode != (Barcode)null
+            string barcodeId = poolee != null && poolee.SpawnableCrate != null && poolee.SpawnableCrate.Barcode != null
                 ? poolee.SpawnableCrate.Barcode.ID ?? "" : "";
             // The S4 check is a plain substring test on both the barcode and the name.
             bool s4 = barcodeId.IndexOf("S4", System.StringComparison.OrdinalIgnoreCase) >= 0
@@ -626,26 +626,26 @@ namespace AOTPack
             GunState gun = ap.Gun;
             if (gun == null || !gun.HasBarrel || gun.Barrel == null) return;
             // This is read before SetBarrel clears Fired, which is why it comes first.
-            bool loaded = gun.Fired; // only a spent barrel plays the release sound
+            bool spent = gun.Fired; // only a spent barrel plays the release sound
             if (gun.Flash != null) gun.Flash.SetActive(false);
-            Transform scope = gun.Barrel;
+            Transform barrel = gun.Barrel;
             GameObject go = new GameObject("ODMGear_APBarrel");
-            go.transform.SetPositionAndRotation(scope.position, scope.rotation);
+            go.transform.SetPositionAndRotation(barrel.position, barrel.rotation);
             go.transform.localScale = Vector3.one;
             Debris d = new Debris { Go = go };
-            GameObject clone = Object.Instantiate(scope.gameObject, scope.position, scope.rotation);
+            GameObject clone = Object.Instantiate(barrel.gameObject, barrel.position, barrel.rotation);
             clone.transform.SetParent(go.transform, true);
             // The wrapper sits at the scene root with unit scale, so this local scale equals the
             // barrel's world scale.
-            clone.transform.localScale = scope.lossyScale;
+            clone.transform.localScale = barrel.lossyScale;
             clone.SetActive(true);
             // Any rigidbodies copied from the gun's hierarchy are removed from the clone.
             foreach (Rigidbody r in clone.GetComponentsInChildren<Rigidbody>(true))
                 if (r != null) Object.Destroy(r);
             AddDebrisColliders(clone.transform, d);
-            FinishDebris(gun.Root, gun.Rb, d, scope.position, 0.2f);
+            FinishDebris(gun.Root, gun.Rb, d, barrel.position, 0.2f);
             SetBarrel(gun, false);
-            if (loaded) PlayOneShotSfx(_barrelRelease);
+            if (spent) PlayOneShotSfx(_barrelRelease);
         }
 
         // collects the barrel and S4 reload zones anywhere under parent
