@@ -542,8 +542,8 @@ namespace AOTPack
 
             const float maxStretch = 1.02f;        // 2% longer cap
             // Networked games use at most LobbyMaxSegments pieces of at least LobbyMinSegmentLength
-            // each; otherwise MaxSegments pieces of at least MinSegmentLength. A 30 m networked cable steps 4 m, with interior points at 4
-            // to 28 m: 9 points, 8 pieces.
+            // each; otherwise MaxSegments pieces of at least MinSegmentLength. A 30 m networked
+            // cable steps 4 m, with interior points at 4 to 28 m: 9 points, 8 pieces.
             int maxSeg = _fusionNetworked ? LobbyMaxSegments : MaxSegments;
             float step = Mathf.Max(_fusionNetworked ? LobbyMinSegmentLength : MinSegmentLength, len / maxSeg);
             float sag = slack * Mathf.Min(1.2f, len * 0.04f);
