@@ -189,8 +189,8 @@ namespace AOTPack
                 float scale = Mathf.Max(shellScale.x, Mathf.Max(shellScale.y, shellScale.z));
                 // A shell with no sphere or capsule gets 2 cm.
                 float r = sc != null ? sc.radius * scale : cc != null ? cc.radius * scale : 0.02f;
-                // The radius stays between 0.005 and 0.1. For
-                // example, a sphere of radius 0.5 on a shell of scale 0.1 gives 0.05.
+                // The radius stays between 0.005 and 0.1. For example, a sphere of radius 0.5 on a
+                // shell of scale 0.1 gives 0.05.
                 b.Radius = Mathf.Clamp(r, 0.005f, 0.1f);
                 // Hits come from the raycast in StepBullet, so the shell's own colliders would
                 // only push things around.
